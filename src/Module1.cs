@@ -41,11 +41,12 @@ internal partial class Module1
 	[FixedAddressValueType]
 	internal static ExitTable ThreadExitTable;
 
+	// void* rather than delegate*<void>*: Mono cannot compile a method that touches a pointer to a function pointer.
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+	internal static unsafe void* __onexitbegin_app_domain;
 
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* __onexitend_app_domain;
+	internal static unsafe void* __onexitend_app_domain;
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* _getFiberPtrId();
@@ -617,7 +618,7 @@ internal partial class Module1
 	internal static unsafe NativeStringBuffer2* InitStringHolder(NativeStringBuffer2* holder, sbyte* str)
 	{
 		*(sbyte**)holder = null;
-		uq(holder, str);
+		AssignStringHolder(holder, str);
 		return holder;
 	}
 
@@ -636,15 +637,15 @@ internal partial class Module1
 		if (str != null)
 		{
 			// The size includes the terminating zero. For example, "abc" gives 3 + 1 = 4 bytes,
-			// reserved by vj and then copied.
+			// reserved by AllocateBuffer and then copied.
 			uint size = GetStringLength(str) + 1u;
-			vj(holder, true, size);
+			AllocateBuffer(holder, true, size);
 			CopyMemory(*(sbyte**)holder, size, str);
 		}
 		else
 		{
-			// A null source string goes to vi instead of being copied.
-			vi(holder);
+			// A null source string goes to ResetBuffer instead of being copied.
+			ResetBuffer(holder);
 		}
 		return holder;
 	}
