@@ -67,12 +67,18 @@ internal partial class Module1
 		RunDllUnloadCleanup(null);
 	}
 
+	/// <summary>
+	/// The module's own exit list is set up.
+	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool re()
 	{
 		return jx != null;
 	}
 
+	/// <summary>
+	/// The native half has recorded a DllMain reason.
+	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool rf()
 	{

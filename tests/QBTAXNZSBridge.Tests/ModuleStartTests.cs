@@ -57,6 +57,9 @@ public unsafe class ModuleStartTests
         Module1.je = true;
         Module1.__native_dllmain_reason = 1u;
         Assert.True(Module1.ShouldRunManagedExit());
+        Module1.jg = true;
+        Assert.False(Module1.ShouldRunManagedExit());
+        Module1.jg = false;
         Module1.__native_startup_state = (__enative_startup_state)1;
         Assert.False(Module1.ShouldRunManagedExit());
 
