@@ -3,19 +3,17 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-	// je: the managed exit lists are set up; jf: start-up is complete; jg: the native half is
-	// started; jh: the users of the module; jp: this module started the native run-time.
-	internal static bool je;
-	internal static bool jf;
-	internal static bool jg;
-	internal static int jh;
-	internal static bool jp;
+	internal static bool ManagedInitialized;
+	internal static bool StartupComplete;
+	internal static bool NativeInitialized;
+	internal static int UserCount;
+	internal static bool NativeStartedByModule;
 
-	// The module's own exit list (begin jx, end jw, jv 4-byte slots), typed as
-	// __onexitbegin_app_domain is for the same reason.
-	internal static uint jv;
-	internal static unsafe void* jw;
-	internal static unsafe void* jx;
+	// The module's own exit list, in 4-byte slots, typed as __onexitbegin_app_domain is for the
+	// same reason.
+	internal static uint __exit_list_size;
+	internal static unsafe void* __onexitend_m;
+	internal static unsafe void* __onexitbegin_m;
 
 	// uint.MaxValue: no reason was recorded by the native half.
 	internal static uint __native_dllmain_reason = uint.MaxValue;
@@ -39,10 +37,10 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void rw(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void InitializeModule(CrtImplementation.LanguageSupport* support)
 	{
-		ReportInitFailure(support);
-		ReportUnloadRegistrationFailure(support);
+		InitializeDefaultAppDomain(support);
+		RegisterForUnloadEvents(support);
 		// The handler is registered, so the unload may now run the exit callbacks.
 		UnloadRequested = 1;
 	}
@@ -50,19 +48,19 @@ internal partial class Module1
 	/// <summary>
 	/// Sets up the default domain's exit lists and marks start-up complete.
 	/// </summary>
-	internal static void ri()
+	internal static void InitializeExitLists()
 	{
 		_initatexit_m();
 		_initatexit_app_domain();
 		RegisterAtExitCallback();
-		je = true;
-		jf = true;
+		ManagedInitialized = true;
+		StartupComplete = true;
 	}
 
 	/// <summary>
 	/// The last user's clean-up.
 	/// </summary>
-	internal static unsafe void rz()
+	internal static unsafe void RunLastUserCleanup()
 	{
 		RunDllUnloadCleanup(null);
 	}
@@ -71,21 +69,21 @@ internal partial class Module1
 	/// The module's own exit list is set up.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool re()
+	internal static unsafe bool HasModuleExitList()
 	{
-		return jx != null;
+		return __onexitbegin_m != null;
 	}
 
 	/// <summary>
 	/// The native half has recorded a DllMain reason.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool rf()
+	internal static bool HasNativeDllMainReason()
 	{
 		return IsDllMainInitialized();
 	}
 
-	internal static unsafe void sk()
+	internal static unsafe void CreateExitTable()
 	{
 		fixed (ExitTable* table = &ThreadExitTable)
 		{
@@ -94,7 +92,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool sl()
+	internal static unsafe bool HasExitTable()
 	{
 		fixed (ExitTable* table = &ThreadExitTable)
 		{
@@ -102,7 +100,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void sx(ExitTable* table, object value)
+	internal static unsafe void SetExitSlotObject(ExitTable* table, object value)
 	{
 		*(int*)table = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToInt32();
 	}
@@ -110,7 +108,7 @@ internal partial class Module1
 	/// <summary>
 	/// Registered by RegisterAtExitCallback: frees the exit table's handle when the domain exits.
 	/// </summary>
-	internal static unsafe void sp()
+	internal static unsafe void FreeExitTable()
 	{
 		fixed (ExitTable* table = &ThreadExitTable)
 		{
@@ -143,7 +141,7 @@ internal partial class Module1
 
 	internal static unsafe void _exit_callback()
 	{
-		RunExitList(jx, ref jw);
+		RunExitList(__onexitbegin_m, ref __onexitend_m);
 	}
 
 	/// <summary>

@@ -257,15 +257,16 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ShouldRunManagedExit()
 	{
-		// Managed exit runs either when re() holds and je is false, or when rf() holds, jg is
-		// false and native start-up has not begun.
-		return (re() && !je) || (rf() && !jg && __native_startup_state == __enative_startup_state.__uninitialized);
+		// Managed exit runs either when HasModuleExitList() holds and ManagedInitialized is false,
+		// or when HasNativeDllMainReason() holds, NativeInitialized is false and native start-up
+		// has not begun.
+		return (HasModuleExitList() && !ManagedInitialized) || (HasNativeDllMainReason() && !NativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsStartupComplete()
 	{
-		return jf;
+		return StartupComplete;
 	}
 
 	internal static void ResetUnloadRequested()
@@ -303,14 +304,14 @@ internal partial class Module1
 		RegistrationProgress = CrtImplementation.Progress.State.NotStarted;
 	}
 
-	internal static unsafe void ReportInitFailure(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void InitializeDefaultAppDomain(CrtImplementation.LanguageSupport* support)
 	{
 		SetHandleMessage((HandleSlot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		ri();
+		InitializeExitLists();
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void ReportUnloadRegistrationFailure(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void RegisterForUnloadEvents(CrtImplementation.LanguageSupport* support)
 	{
 		SetHandleMessage((HandleSlot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterUnloadHandler(new EventHandler(OnAppDomainUnload));
@@ -323,17 +324,17 @@ internal partial class Module1
 
 	internal static unsafe int RunDllUnloadCleanup(void* cookie)
 	{
-		// _cexit runs only when jp is set. Afterwards native start-up is marked uninitialised
-		// again, so a later load can re-run it.
+		// _cexit runs only when NativeStartedByModule is set. Afterwards native start-up is marked
+		// uninitialised again, so a later load can re-run it.
 		_exit_callback();
-		je = false;
-		if (jp)
+		ManagedInitialized = false;
+		if (NativeStartedByModule)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			jp = false;
+			NativeStartedByModule = false;
 		}
-		jg = false;
+		NativeInitialized = false;
 		return 0;
 	}
 
@@ -347,12 +348,12 @@ internal partial class Module1
 		if (UnloadRequested != 0 && Interlocked.Exchange(ref ExitHandled, 1) == 0)
 		{
 			// The decrement result is read before the exit callback runs. Only the caller that
-			// takes jh to zero runs rz.
-			bool lastUser = Interlocked.Decrement(ref jh) == 0;
+			// takes UserCount to zero runs RunLastUserCleanup.
+			bool lastUser = Interlocked.Decrement(ref UserCount) == 0;
 			_app_exit_callback();
 			if (lastUser)
 			{
-				rz();
+				RunLastUserCleanup();
 			}
 		}
 	}
@@ -365,11 +366,11 @@ internal partial class Module1
 		{
 			// This mirrors OnAppDomainUnload for a failed start-up. Any exception thrown while
 			// unwinding is reported together with the original one, not in place of it.
-			bool lastUser = Interlocked.Decrement(ref jh) == 0;
+			bool lastUser = Interlocked.Decrement(ref UserCount) == 0;
 			RunAppExitCallback();
 			if (lastUser)
 			{
-				rz();
+				RunLastUserCleanup();
 			}
 		}
 		catch (Exception exception)
@@ -399,11 +400,11 @@ internal partial class Module1
 			{
 				// The increment sits in the finally of an empty constrained try, so a thread abort
 				// cannot land between counting the user and setting registered. The catch blocks
-				// release the count only when registered is true, which keeps jh balanced.
-				Interlocked.Increment(ref jh);
+				// release the count only when registered is true, which keeps UserCount balanced.
+				Interlocked.Increment(ref UserCount);
 				registered = true;
 			}
-			rw(support);
+			InitializeModule(support);
 		}
 		catch (Exception exception)
 		{
@@ -467,20 +468,20 @@ internal partial class Module1
 
 	internal static unsafe void RegisterAtExitCallback()
 	{
-		_atexit_m_appdomain(&sp);
+		_atexit_m_appdomain(&FreeExitTable);
 	}
 
 	[DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool EnsureExitTable()
 	{
-		// The exit table is set up only on first use. The second check reports whether sk
-		// succeeded.
-		if (!sl())
+		// The exit table is set up only on first use. The second check reports whether
+		// CreateExitTable succeeded.
+		if (!HasExitTable())
 		{
-			sk();
+			CreateExitTable();
 		}
-		return sl();
+		return HasExitTable();
 	}
 
 	[DebuggerStepThrough]
@@ -493,9 +494,9 @@ internal partial class Module1
 			// pointers start equal, so the list starts empty. The result is 0 if the exit table
 			// could not be set up.
 			IntPtr memory = Marshal.AllocHGlobal(128);
-			jx = (delegate*<void>*)memory.ToPointer();
-			jw = jx;
-			jv = 32u;
+			__onexitbegin_m = (delegate*<void>*)memory.ToPointer();
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;
@@ -520,7 +521,7 @@ internal partial class Module1
 	internal static unsafe void InitExitSlot(ExitTable* table, object value)
 	{
 		*(int*)table = 0;
-		sx(table, value);
+		SetExitSlotObject(table, value);
 	}
 
 	[DebuggerStepThrough]
@@ -565,7 +566,7 @@ internal partial class Module1
 		return GetNativeStringChars((NativeString*)((byte*)error + 12));
 	}
 
-	internal static unsafe void ThrowBadWeakPtr(boost.bad_weak_ptr* error)
+	internal static unsafe void DestroyBadWeakPtr(boost.bad_weak_ptr* error)
 	{
 		DestroyException((StdLib.exception*)error);
 	}

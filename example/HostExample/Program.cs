@@ -41,7 +41,7 @@ internal static unsafe class Program
         Module1.@delete(model);
         Console.WriteLine("Wizard released");
         Module1.OnAppDomainUnload(null, EventArgs.Empty);
-        Console.WriteLine("Unload: exit callbacks ran, module users left: {0}", Module1.jh);
+        Console.WriteLine("Unload: exit callbacks ran, module users left: {0}", Module1.UserCount);
     }
 
     private static sbyte* Ansi(string text)

@@ -29,15 +29,15 @@ public unsafe class ModuleStartTests
         Assert.Equal(20, m_ran.Count);
         Assert.Equal(1, m_ran[0]);
         Assert.Equal(0, m_ran[19]);
-        Assert.False(Module1.sl());
-        Assert.Equal(0, Module1.jh);
+        Assert.False(Module1.HasExitTable());
+        Assert.Equal(0, Module1.UserCount);
     }
 
     [Fact]
     public void NativeRuntimeUnloadingAndManagedExitFollowTheReasons()
     {
         uint dllMain = Module1.__native_dllmain_reason, vcclrit = Module1.__native_vcclrit_reason;
-        bool managed = Module1.je;
+        bool managed = Module1.ManagedInitialized;
 
         Assert.True(Module1.IsNativeRuntimeUnloading());
         Module1.__native_dllmain_reason = 1u;
@@ -50,22 +50,22 @@ public unsafe class ModuleStartTests
         Assert.True(Module1.IsNativeRuntimeUnloading());
 
         Module1.__native_dllmain_reason = uint.MaxValue;
-        Module1.je = true;
+        Module1.ManagedInitialized = true;
         Assert.False(Module1.ShouldRunManagedExit());
-        Module1.je = false;
+        Module1.ManagedInitialized = false;
         Assert.True(Module1.ShouldRunManagedExit());
-        Module1.je = true;
+        Module1.ManagedInitialized = true;
         Module1.__native_dllmain_reason = 1u;
         Assert.True(Module1.ShouldRunManagedExit());
-        Module1.jg = true;
+        Module1.NativeInitialized = true;
         Assert.False(Module1.ShouldRunManagedExit());
-        Module1.jg = false;
+        Module1.NativeInitialized = false;
         Module1.__native_startup_state = (__enative_startup_state)1;
         Assert.False(Module1.ShouldRunManagedExit());
 
         Module1.__native_startup_state = __enative_startup_state.__uninitialized;
         Module1.__native_dllmain_reason = dllMain;
         Module1.__native_vcclrit_reason = vcclrit;
-        Module1.je = managed;
+        Module1.ManagedInitialized = managed;
     }
 }
