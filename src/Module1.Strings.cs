@@ -9,19 +9,19 @@ internal partial class Module1
 	internal static unsafe void AllocateBuffer(NativeStringBuffer2* holder, [MarshalAs(UnmanagedType.U1)] bool discard, uint size)
 	{
 		// GrowStringCapacity adds the terminator back.
-		vs((NativeStringBuffer*)holder, (sbyte**)holder, size - 1u, discard);
+		ReserveStringBuffer((NativeStringBuffer*)holder, (sbyte**)holder, size - 1u, discard);
 	}
 
 	internal static unsafe void ResetBuffer(NativeStringBuffer2* holder)
 	{
-		vk(holder);
+		ReleaseStringHolder(holder);
 	}
 
 	/// <summary>
 	/// Drops the holder's reference and leaves it empty. The buffer is freed with its last
 	/// reference, and never when it is persistent.
 	/// </summary>
-	internal static unsafe void vk(NativeStringBuffer2* holder)
+	internal static unsafe void ReleaseStringHolder(NativeStringBuffer2* holder)
 	{
 		sbyte* chars = *(sbyte**)holder;
 		if (HasStringBufferChars((NativeStringBuffer*)holder, chars))
@@ -38,7 +38,7 @@ internal partial class Module1
 		*(sbyte**)holder = null;
 	}
 
-	internal static unsafe void vf(NativeStringBuffer2* holder)
+	internal static unsafe void ClearStringHolder(NativeStringBuffer2* holder)
 	{
 		*(sbyte**)holder = null;
 	}
@@ -49,7 +49,7 @@ internal partial class Module1
 	/// 8-byte header holds the reference count, the flags and, in its last 4 bytes, the capacity.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool vs(NativeStringBuffer* buffer, sbyte** str, uint elements, [MarshalAs(UnmanagedType.U1)] bool discard)
+	internal static unsafe bool ReserveStringBuffer(NativeStringBuffer* buffer, sbyte** str, uint elements, [MarshalAs(UnmanagedType.U1)] bool discard)
 	{
 		sbyte* old = *str;
 		uint capacity = HasStringBufferChars(buffer, old) ? *(uint*)((byte*)old - 4) : 0u;
@@ -66,7 +66,7 @@ internal partial class Module1
 		{
 			CopyMemory(*str, capacity, old);
 		}
-		vk((NativeStringBuffer2*)&old);
+		ReleaseStringHolder((NativeStringBuffer2*)&old);
 		return true;
 	}
 }

@@ -625,7 +625,7 @@ internal partial class Module1
 
 	internal static unsafe void DestroyStringHolder(NativeStringBuffer2* holder)
 	{
-		vk(holder);
+		ReleaseStringHolder(holder);
 	}
 
 	internal static unsafe sbyte* GetStringHolderChars(NativeStringBuffer2* holder)
@@ -662,7 +662,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool ReserveStringBuffer(NativeStringBuffer* buffer, sbyte** str, uint elements)
 	{
-		return vs(buffer, str, elements, false);
+		return ReserveStringBuffer(buffer, str, elements, false);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -746,7 +746,7 @@ internal partial class Module1
 	internal static unsafe NativeStringBuffer2* InitStringHolder(NativeStringBuffer2* holder)
 	{
 		*(sbyte**)holder = null;
-		vf(holder);
+		ClearStringHolder(holder);
 		return holder;
 	}
 
@@ -766,7 +766,7 @@ internal partial class Module1
 	{
 		// The holder's current buffer is released before it shares rhs's buffer. It takes one more
 		// reference unless that buffer is persistent.
-		vk(holder);
+		ReleaseStringHolder(holder);
 		sbyte* chars = *(sbyte**)rhs;
 		if (chars != null && (*((byte*)chars - 8 + 2) & 8) == 0)
 		{
@@ -778,7 +778,7 @@ internal partial class Module1
 
 	internal static unsafe void* DestroyStringHolderWithFlag(NativeStringBuffer2* holder, uint flags)
 	{
-		vk(holder);
+		ReleaseStringHolder(holder);
 		// Bit 0 of flags also frees the holder's own memory. The returned pointer is then no
 		// longer valid to dereference.
 		if ((flags & 1u) != 0u)
@@ -862,8 +862,8 @@ internal partial class Module1
 
 	internal static unsafe IUserInterfaceProxy* CreateUserInterfaceProxy(IApplicationDelegate* pApplicationDelegate)
 	{
-		// The model takes 8 bytes. If the constructor vw throws, constructed stays false and the
-		// finally block frees the raw memory. If the allocation returns null, the constructor is
+		// The model takes 8 bytes. If the constructor ConstructWizardModel throws, constructed
+		// stays false and the finally block frees the raw memory. If the allocation returns null, the constructor is
 		// skipped and null is returned as the proxy.
 		SalesTaxCodeWizardModel* memory = (SalesTaxCodeWizardModel*)AllocateMemory(8u);
 		SalesTaxCodeWizardModel* model = null;
@@ -872,7 +872,7 @@ internal partial class Module1
 		{
 			if (memory != null)
 			{
-				model = vw(memory, pApplicationDelegate);
+				model = ConstructWizardModel(memory, pApplicationDelegate);
 			}
 			constructed = true;
 		}
