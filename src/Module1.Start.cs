@@ -25,7 +25,7 @@ internal partial class Module1
 	/// </summary>
 	static unsafe Module1()
 	{
-		CrtImplementation.LanguageSupport support;
+		CrtImplementationDetails.LanguageSupport support;
 		AllocateHandleSlot(&support);
 		try
 		{
@@ -37,7 +37,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void InitializeModule(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void InitializeModule(CrtImplementationDetails.LanguageSupport* support)
 	{
 		InitializeDefaultAppDomain(support);
 		RegisterForUnloadEvents(support);

@@ -18,22 +18,22 @@ internal partial class Module1
 	internal static int ExitHandled;
 
 	[FixedAddressValueType]
-	internal static CrtImplementation.Progress.State RegistrationProgress;
+	internal static CrtImplementationDetails.Progress.State RegistrationProgress;
 
 	[FixedAddressValueType]
 	internal static bool ReadyFlag;
 
 	[FixedAddressValueType]
-	internal static CrtImplementation.Progress.State UnloadProgress;
+	internal static CrtImplementationDetails.Progress.State UnloadProgress;
 
 	[FixedAddressValueType]
 	internal static int UnloadRequested;
 
 	[FixedAddressValueType]
-	internal static CrtImplementation.Progress.State InitProgress;
+	internal static CrtImplementationDetails.Progress.State InitProgress;
 
 	[FixedAddressValueType]
-	internal static CrtImplementation.Progress.State CleanupProgress;
+	internal static CrtImplementationDetails.Progress.State CleanupProgress;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -109,13 +109,13 @@ internal partial class Module1
 	public static extern unsafe void FreeBuffer(void* p0);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "??0exception@std@@QAE@ABV01@@Z", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe StdLib.exception* ConstructException(StdLib.exception* p0, StdLib.exception* p1);
+	public static extern unsafe std.exception* ConstructException(std.exception* p0, std.exception* p1);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "??1exception@std@@UAE@XZ", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void DestroyException(StdLib.exception* p0);
+	public static extern unsafe void DestroyException(std.exception* p0);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "?what@exception@std@@UBEPBDXZ", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe sbyte* GetExceptionMessage(StdLib.exception* p0);
+	public static extern unsafe sbyte* GetExceptionMessage(std.exception* p0);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "??0AssertFunctor@Ops@Util@@QAE@XZ", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void SetAssertFunctor(NativeOps.AssertFunctor* p0);
@@ -150,13 +150,13 @@ internal partial class Module1
 	public static extern unsafe sbyte* CopyMemory(sbyte* p0, uint p1, sbyte* p2);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void DestroyLengthError(StdLib.length_error* p0);
+	public static extern unsafe void DestroyLengthError(std.length_error* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* AllocLengthError(StdLib.length_error* p0, uint p1);
+	public static extern unsafe void* AllocLengthError(std.length_error* p0, uint p1);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe StdLib._Timevec* AddTimeVectors(StdLib._Timevec* p0, StdLib._Timevec* p1);
+	public static extern unsafe std._Timevec* AddTimeVectors(std._Timevec* p0, std._Timevec* p1);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
 	public static extern unsafe NativeString* ConstructNativeString(NativeString* p0, sbyte* p1);
@@ -174,7 +174,7 @@ internal partial class Module1
 	public static extern unsafe NativeTransferHelper* AssignIterator(NativeTransferHelper* p0, NativeTransferHelper* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe StdLib.length_error* AssignLengthError(StdLib.length_error* p0, StdLib.length_error* p1);
+	public static extern unsafe std.length_error* AssignLengthError(std.length_error* p0, std.length_error* p1);
 
 	[DllImport("libcpmtd.dll", ExactSpelling = false, EntryPoint = "??2@YMPAXI@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* AllocateMemory(uint p0);
@@ -201,10 +201,10 @@ internal partial class Module1
 	public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "??0exception@std@@QAE@ABQBD@Z", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe StdLib.exception* ConstructException(StdLib.exception* p0, sbyte** p1);
+	public static extern unsafe std.exception* ConstructException(std.exception* p0, sbyte** p1);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe StdLib.exception* ConstructException(StdLib.exception* p0);
+	public static extern unsafe std.exception* ConstructException(std.exception* p0);
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsDllMainInitialized()
@@ -286,32 +286,32 @@ internal partial class Module1
 
 	internal static void ResetInitProgress()
 	{
-		InitProgress = CrtImplementation.Progress.State.NotStarted;
+		InitProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetUnloadProgress()
 	{
-		UnloadProgress = CrtImplementation.Progress.State.NotStarted;
+		UnloadProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetCleanupProgress()
 	{
-		CleanupProgress = CrtImplementation.Progress.State.NotStarted;
+		CleanupProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetRegistrationProgress()
 	{
-		RegistrationProgress = CrtImplementation.Progress.State.NotStarted;
+		RegistrationProgress = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
-	internal static unsafe void InitializeDefaultAppDomain(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* support)
 	{
 		SetHandleMessage((HandleSlot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		InitializeExitLists();
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void RegisterForUnloadEvents(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void RegisterForUnloadEvents(CrtImplementationDetails.LanguageSupport* support)
 	{
 		SetHandleMessage((HandleSlot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterUnloadHandler(new EventHandler(OnAppDomainUnload));
@@ -360,7 +360,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void ReleaseUnloadHandle(CrtImplementation.LanguageSupport* support, Exception innerException)
+	internal static unsafe void ReleaseUnloadHandle(CrtImplementationDetails.LanguageSupport* support, Exception innerException)
 	{
 		try
 		{
@@ -385,7 +385,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void StartManagedRun(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void StartManagedRun(CrtImplementationDetails.LanguageSupport* support)
 	{
 		bool registered = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
@@ -426,13 +426,13 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe CrtImplementation.LanguageSupport* AllocateHandleSlot(CrtImplementation.LanguageSupport* support)
+	internal static unsafe CrtImplementationDetails.LanguageSupport* AllocateHandleSlot(CrtImplementationDetails.LanguageSupport* support)
 	{
 		AllocHandleSlot((HandleSlot*)support);
 		return support;
 	}
 
-	internal static unsafe void FreeHandleSlotPointer(CrtImplementation.LanguageSupport* support)
+	internal static unsafe void FreeHandleSlotPointer(CrtImplementationDetails.LanguageSupport* support)
 	{
 		FreeHandleSlot((HandleSlot*)support);
 	}
@@ -540,7 +540,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(CrtImplementation.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]
@@ -554,21 +554,21 @@ internal partial class Module1
 		return (delegate*<void*>)pointer.ToPointer();
 	}
 
-	internal static unsafe sbyte* GetLogicErrorMessage(StdLib.logic_error* error)
+	internal static unsafe sbyte* GetLogicErrorMessage(std.logic_error* error)
 	{
 		// The message string is stored 12 bytes into the error object. GetRuntimeErrorMessage
 		// relies on the same layout.
 		return GetNativeStringChars((NativeString*)((byte*)error + 12));
 	}
 
-	internal static unsafe sbyte* GetRuntimeErrorMessage(StdLib.runtime_error* error)
+	internal static unsafe sbyte* GetRuntimeErrorMessage(std.runtime_error* error)
 	{
 		return GetNativeStringChars((NativeString*)((byte*)error + 12));
 	}
 
 	internal static unsafe void DestroyBadWeakPtr(boost.bad_weak_ptr* error)
 	{
-		DestroyException((StdLib.exception*)error);
+		DestroyException((std.exception*)error);
 	}
 
 	internal static unsafe IApplicationDelegate* PassThroughAppDelegate(IApplicationDelegate* target, IApplicationDelegate* source)

@@ -45,7 +45,7 @@ namespace Util
 	internal struct IMemoryManager { }
 }
 
-namespace StdLib
+namespace std
 {
 	internal struct exception { }
 	internal struct logic_error { }
@@ -59,7 +59,7 @@ namespace boost
 	internal struct bad_weak_ptr { }
 }
 
-namespace CrtImplementation
+namespace CrtImplementationDetails
 {
 	/// <summary>The start-up state a mixed module's loader makes: one GCHandle slot.</summary>
 	internal struct LanguageSupport
@@ -71,7 +71,7 @@ namespace CrtImplementation
 	internal class ThisModule { }
 }
 
-namespace CrtImplementation.Progress
+namespace CrtImplementationDetails.Progress
 {
 	internal enum State
 	{
