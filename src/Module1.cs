@@ -250,7 +250,6 @@ internal partial class Module1
 	internal static unsafe int NoOpExitCallback(void* cookie)
 	{
 		// The cookie is ignored, and this always reports success with 0.
-		GC.KeepAlive(int.MaxValue);
 		return 0;
 	}
 
@@ -422,7 +421,7 @@ internal partial class Module1
 			{
 				ReleaseUnloadHandle(support, null);
 			}
-			ThrowModuleLoadFailure(GetHandleMessage((HandleSlot*)support), (Exception)null);
+			ThrowModuleLoadFailure(GetHandleMessage((HandleSlot*)support), null);
 		}
 	}
 
@@ -494,7 +493,7 @@ internal partial class Module1
 			// pointers start equal, so the list starts empty. The result is 0 if the exit table
 			// could not be set up.
 			IntPtr memory = Marshal.AllocHGlobal(128);
-			__onexitbegin_m = (delegate*<void>*)memory.ToPointer();
+			__onexitbegin_m = memory.ToPointer();
 			__onexitend_m = __onexitbegin_m;
 			__exit_list_size = 32u;
 			result = 1;
@@ -510,7 +509,7 @@ internal partial class Module1
 		if (EnsureExitTable())
 		{
 			IntPtr memory = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)memory.ToPointer();
+			__onexitbegin_app_domain = memory.ToPointer();
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}

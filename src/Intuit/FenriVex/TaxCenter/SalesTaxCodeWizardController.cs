@@ -10,10 +10,10 @@ namespace Intuit.FenriVex.TaxCenter
         /// The wizard gets this object as its application proxy and UI delegate. The native
         /// delegate pointer is only stored and is dropped on release.
         /// </summary>
-        public SalesTaxCodeWizardController( IApplicationDelegate* IApplicationDelegate )
+        public SalesTaxCodeWizardController( IApplicationDelegate* pApplicationDelegate )
         {
             m_pManagedCtrl = null;
-            m_pApplicationDelegate = IApplicationDelegate;
+            m_pApplicationDelegate = pApplicationDelegate;
             m_pManagedCtrl = new UI.SalesTaxCodeWizard.TaxCodeSetupWizard(this);
         }
 

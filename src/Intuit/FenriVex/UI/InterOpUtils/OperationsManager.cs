@@ -78,11 +78,11 @@ namespace Intuit.FenriVex.UI.InterOpUtils
             IntPtr MethodNamePtr;
             IntPtr FunctionSignaturePtr;
             sbyte* fileName;
-            uint file;
+            uint fileNameLength;
             sbyte* funcName;
-            uint fname;
+            uint functionNameLength;
             sbyte* sig;
-            uint signalen;
+            uint signatureLength;
 
             // StringToHGlobalAnsi gives a zero pointer for a null string, so a frame with no file
             // information takes the reset branch.
@@ -90,9 +90,9 @@ namespace Intuit.FenriVex.UI.InterOpUtils
             fileName = (sbyte*)fileNamePtr.ToPointer();
             if (null != fileName)
             {
-                file = Module1.GetStringLength(fileName) + 1;
-                Module1.AllocateBuffer(sFilename, true, file);
-                Module1.CopyMemory(*(sbyte**)sFilename, file, fileName);
+                fileNameLength = Module1.GetStringLength(fileName) + 1;
+                Module1.AllocateBuffer(sFilename, true, fileNameLength);
+                Module1.CopyMemory(*(sbyte**)sFilename, fileNameLength, fileName);
             }
             else
             {
@@ -101,20 +101,18 @@ namespace Intuit.FenriVex.UI.InterOpUtils
             // The temporary HGlobal copy is freed only after its bytes have been copied into the
             // buffer.
             Marshal.FreeHGlobal(fileNamePtr);
-            {
-                *iFileLine = targetFrame.GetFileLineNumber();
-            }
+            *iFileLine = targetFrame.GetFileLineNumber();
             MethodNamePtr = Marshal.StringToHGlobalAnsi(targetFrame.GetMethod().Name);
             funcName = (sbyte*)MethodNamePtr.ToPointer();
             if (null != funcName)
             {
-                fname = Module1.GetStringLength(funcName) + 1;
-                Module1.AllocateBuffer(sFunctionName, true, fname);
-                Module1.CopyMemory(*(sbyte**)sFunctionName, fname, funcName);
+                functionNameLength = Module1.GetStringLength(funcName) + 1;
+                Module1.AllocateBuffer(sFunctionName, true, functionNameLength);
+                Module1.CopyMemory(*(sbyte**)sFunctionName, functionNameLength, funcName);
             }
             else
             {
-                    Module1.ResetBuffer(sFunctionName);
+                Module1.ResetBuffer(sFunctionName);
             }
             Marshal.FreeHGlobal(MethodNamePtr);
             // MethodBase.ToString adds the return type and parameter types to the name, so this
@@ -123,13 +121,13 @@ namespace Intuit.FenriVex.UI.InterOpUtils
             sig = (sbyte*)FunctionSignaturePtr.ToPointer();
             if (null != sig)
             {
-                signalen = Module1.GetStringLength(sig) + 1;
-                Module1.AllocateBuffer(sFunctionSignature, true, signalen);
-                Module1.CopyMemory(*(sbyte**)sFunctionSignature, signalen, sig);
+                signatureLength = Module1.GetStringLength(sig) + 1;
+                Module1.AllocateBuffer(sFunctionSignature, true, signatureLength);
+                Module1.CopyMemory(*(sbyte**)sFunctionSignature, signatureLength, sig);
             }
             else
             {
-                  Module1.ResetBuffer(sFunctionSignature);
+                Module1.ResetBuffer(sFunctionSignature);
             }
             Marshal.FreeHGlobal(FunctionSignaturePtr);
         }
