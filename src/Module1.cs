@@ -118,10 +118,10 @@ internal partial class Module1
 	public static extern unsafe sbyte* GetExceptionMessage(std.exception* p0);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "??0AssertFunctor@Ops@Util@@QAE@XZ", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void SetAssertFunctor(NativeOps.AssertFunctor* p0);
+	public static extern unsafe void ConstructAssertFunctor(NativeOps.AssertFunctor* p0);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "??0MessageFunctor@Ops@Util@@QAE@XZ", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void SetMessageFunctor(NativeOps.MessageFunctor* p0);
+	public static extern unsafe void ConstructMessageFunctor(NativeOps.MessageFunctor* p0);
 
 	[DllImport("QBTAXNZSBridge.dll", ExactSpelling = false, EntryPoint = "?Assert@Ops@Util@@QAE_NPBD0HPBD1@Z", CallingConvention = CallingConvention.ThisCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
 	[return: MarshalAs(UnmanagedType.U1)]
