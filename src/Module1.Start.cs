@@ -25,7 +25,7 @@ internal partial class Module1
 	/// </summary>
 	static unsafe Module1()
 	{
-		CrtImplementationDetails.LanguageSupport support;
+		CrtImplementation.LanguageSupport support;
 		AllocateHandleSlot(&support);
 		try
 		{
@@ -37,7 +37,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void InitializeModule(CrtImplementationDetails.LanguageSupport* support)
+	internal static unsafe void InitializeModule(CrtImplementation.LanguageSupport* support)
 	{
 		InitializeDefaultAppDomain(support);
 		RegisterForUnloadEvents(support);
@@ -58,7 +58,7 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// The last user's clean-up.
+	/// The last user's clean-up, for callers without an unsafe context.
 	/// </summary>
 	internal static unsafe void RunLastUserCleanup()
 	{
@@ -72,15 +72,6 @@ internal partial class Module1
 	internal static unsafe bool HasModuleExitList()
 	{
 		return __onexitbegin_m != null;
-	}
-
-	/// <summary>
-	/// The native half has recorded a DllMain reason.
-	/// </summary>
-	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool HasNativeDllMainReason()
-	{
-		return IsDllMainInitialized();
 	}
 
 	internal static unsafe void CreateExitTable()

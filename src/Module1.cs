@@ -18,22 +18,22 @@ internal partial class Module1
 	internal static int ExitHandled;
 
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State RegistrationProgress;
+	internal static CrtImplementation.Progress.State RegistrationProgress;
 
 	[FixedAddressValueType]
 	internal static bool ReadyFlag;
 
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State UnloadProgress;
+	internal static CrtImplementation.Progress.State UnloadProgress;
 
 	[FixedAddressValueType]
 	internal static int UnloadRequested;
 
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State InitProgress;
+	internal static CrtImplementation.Progress.State InitProgress;
 
 	[FixedAddressValueType]
-	internal static CrtImplementationDetails.Progress.State CleanupProgress;
+	internal static CrtImplementation.Progress.State CleanupProgress;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -257,9 +257,9 @@ internal partial class Module1
 	internal static bool ShouldRunManagedExit()
 	{
 		// Managed exit runs either when HasModuleExitList() holds and ManagedInitialized is false,
-		// or when HasNativeDllMainReason() holds, NativeInitialized is false and native start-up
+		// or when IsDllMainInitialized() holds, NativeInitialized is false and native start-up
 		// has not begun.
-		return (HasModuleExitList() && !ManagedInitialized) || (HasNativeDllMainReason() && !NativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
+		return (HasModuleExitList() && !ManagedInitialized) || (IsDllMainInitialized() && !NativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -285,32 +285,32 @@ internal partial class Module1
 
 	internal static void ResetInitProgress()
 	{
-		InitProgress = CrtImplementationDetails.Progress.State.NotStarted;
+		InitProgress = CrtImplementation.Progress.State.NotStarted;
 	}
 
 	internal static void ResetUnloadProgress()
 	{
-		UnloadProgress = CrtImplementationDetails.Progress.State.NotStarted;
+		UnloadProgress = CrtImplementation.Progress.State.NotStarted;
 	}
 
 	internal static void ResetCleanupProgress()
 	{
-		CleanupProgress = CrtImplementationDetails.Progress.State.NotStarted;
+		CleanupProgress = CrtImplementation.Progress.State.NotStarted;
 	}
 
 	internal static void ResetRegistrationProgress()
 	{
-		RegistrationProgress = CrtImplementationDetails.Progress.State.NotStarted;
+		RegistrationProgress = CrtImplementation.Progress.State.NotStarted;
 	}
 
-	internal static unsafe void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* support)
+	internal static unsafe void InitializeDefaultAppDomain(CrtImplementation.LanguageSupport* support)
 	{
 		SetHandleMessage((HandleSlot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		InitializeExitLists();
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe void RegisterForUnloadEvents(CrtImplementationDetails.LanguageSupport* support)
+	internal static unsafe void RegisterForUnloadEvents(CrtImplementation.LanguageSupport* support)
 	{
 		SetHandleMessage((HandleSlot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterUnloadHandler(new EventHandler(OnAppDomainUnload));
@@ -359,7 +359,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void ReleaseUnloadHandle(CrtImplementationDetails.LanguageSupport* support, Exception innerException)
+	internal static unsafe void ReleaseUnloadHandle(CrtImplementation.LanguageSupport* support, Exception innerException)
 	{
 		try
 		{
@@ -384,7 +384,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal static unsafe void StartManagedRun(CrtImplementationDetails.LanguageSupport* support)
+	internal static unsafe void StartManagedRun(CrtImplementation.LanguageSupport* support)
 	{
 		bool registered = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
@@ -425,13 +425,13 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe CrtImplementationDetails.LanguageSupport* AllocateHandleSlot(CrtImplementationDetails.LanguageSupport* support)
+	internal static unsafe CrtImplementation.LanguageSupport* AllocateHandleSlot(CrtImplementation.LanguageSupport* support)
 	{
 		AllocHandleSlot((HandleSlot*)support);
 		return support;
 	}
 
-	internal static unsafe void FreeHandleSlotPointer(CrtImplementationDetails.LanguageSupport* support)
+	internal static unsafe void FreeHandleSlotPointer(CrtImplementation.LanguageSupport* support)
 	{
 		FreeHandleSlot((HandleSlot*)support);
 	}
@@ -474,8 +474,8 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool EnsureExitTable()
 	{
-		// The exit table is set up only on first use. The second check reports whether
-		// CreateExitTable succeeded.
+		// The exit table is set up only on first use. The second check reports whether CreateExitTable
+		// succeeded.
 		if (!HasExitTable())
 		{
 			CreateExitTable();
@@ -539,7 +539,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementation.ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]
@@ -861,8 +861,8 @@ internal partial class Module1
 
 	internal static unsafe IUserInterfaceProxy* CreateUserInterfaceProxy(IApplicationDelegate* pApplicationDelegate)
 	{
-		// The model takes 8 bytes. If the constructor ConstructWizardModel throws, constructed
-		// stays false and the finally block frees the raw memory. If the allocation returns null, the constructor is
+		// The model takes 8 bytes. If ConstructWizardModel throws, constructed stays false and the
+		// finally block frees the raw memory. If the allocation returns null, the constructor is
 		// skipped and null is returned as the proxy.
 		SalesTaxCodeWizardModel* memory = (SalesTaxCodeWizardModel*)AllocateMemory(8u);
 		SalesTaxCodeWizardModel* model = null;

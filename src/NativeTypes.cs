@@ -59,7 +59,7 @@ namespace boost
 	internal struct bad_weak_ptr { }
 }
 
-namespace CrtImplementationDetails
+namespace CrtImplementation
 {
 	/// <summary>The start-up state a mixed module's loader makes: one GCHandle slot.</summary>
 	internal struct LanguageSupport
@@ -71,7 +71,7 @@ namespace CrtImplementationDetails
 	internal class ThisModule { }
 }
 
-namespace CrtImplementationDetails.Progress
+namespace CrtImplementation.Progress
 {
 	internal enum State
 	{

@@ -1,7 +1,6 @@
 /* Stand-in for the bridge's own native half (QBTAXNZSBridge.dll), which this machine lacks: only
-   the entry points that the managed code calls and libc does not cover.
-   src/QBTAXNZSBridge.dll.config maps the bridge's imports here; the build compiles this file with
-   gcc beside the assembly. */
+   the entry points that the code calls and libc does not cover. src/QBTAXNZSBridge.dll.config maps
+   the bridge's imports here; the build compiles this file with gcc beside the assembly. */
 #include <string.h>
 
 /* std::_String_base::_Assign, in the order the bridge calls it: (dest, count, src). */

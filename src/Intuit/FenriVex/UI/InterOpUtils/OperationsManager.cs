@@ -112,7 +112,7 @@ namespace Intuit.FenriVex.UI.InterOpUtils
             }
             else
             {
-                Module1.ResetBuffer(sFunctionName);
+                    Module1.ResetBuffer(sFunctionName);
             }
             Marshal.FreeHGlobal(MethodNamePtr);
             // MethodBase.ToString adds the return type and parameter types to the name, so this
@@ -127,7 +127,7 @@ namespace Intuit.FenriVex.UI.InterOpUtils
             }
             else
             {
-                Module1.ResetBuffer(sFunctionSignature);
+                  Module1.ResetBuffer(sFunctionSignature);
             }
             Marshal.FreeHGlobal(FunctionSignaturePtr);
         }
